@@ -34,7 +34,7 @@ public class PythonTests : PluginJobs
     }
 
     [Fact]
-    public void CheckRefusesWhenNoPythonIsOnPath()
+    public void CheckRefusesWhenNoPythonIsOnPathAndFindsAFolderWithoutTrailingSeparator()
     {
         Write("job", "");
         string path = Environment.GetEnvironmentVariable("Path");
@@ -43,12 +43,13 @@ public class PythonTests : PluginJobs
             Environment.SetEnvironmentVariable("Path", "/nowhere/");
             PythonPlugin.Python.PythonExePath = "";
             Assert.Equal("本机未安装Python环境或未配置Python 系统环境变量！", Check(Action("job", "T")));
+            Environment.SetEnvironmentVariable("Path", "/nowhere;" + path.TrimEnd('/', '\\'));
+            Assert.Null(Check(Action("job", "T")));
         }
         finally
         {
             Environment.SetEnvironmentVariable("Path", path);
         }
-        Assert.Null(Check(Action("job", "T")));
     }
 
     [Fact]

@@ -284,11 +284,11 @@ namespace PythonPlugin
             IList<string> pyPaths = pyList.Where(u => u.ToLower().Contains("python")).ToList();
             foreach (string item in pyPaths)
             {
-                // Path entries are joined straight to "python.exe", so only entries ending in a
-                // backslash match. When several match, the last one wins.
-                if (File.Exists(item + "python.exe"))
+                // A backslash is added to entries that lack one before "python.exe". When several
+                // match, the last one wins.
+                if (File.Exists(item.TrimEnd('\\') + "\\python.exe"))
                 {
-                    Python.PythonExePath = item + "python.exe";
+                    Python.PythonExePath = item.TrimEnd('\\') + "\\python.exe";
                 }
             }
 
