@@ -114,7 +114,7 @@ namespace PythonPlugin
                         ht.Add(varItem.VariableName, varItem.VariableInt);
                         break;
                     case VariableType.List:
-                        string varList = PythonPlugin.Python.ListToString(varItem.VariableList);
+                        string varList = ListToString(varItem.VariableList);
                         ht.Add(varItem.VariableName, varList);
                         break;
                     default:
@@ -142,14 +142,14 @@ namespace PythonPlugin
                 cmdtext += " \"" + paramJson + "\"";
             }
             //执行Py文件
-            string str = Lv.Process.StartProcess(Python.PythonExePath,"", cmdtext, ProcessWindowStyle.Hidden,Encoding.UTF8);
+            string str = Lv.Process.StartProcess(PythonExePath,"", cmdtext, ProcessWindowStyle.Hidden,Encoding.UTF8);
            
           
             // Empty output is treated as a script failure; in that case the temp parameter file is
             // not deleted.
             if (str=="")
             {
-                throw new Exception("Python脚本错误" + Python.PythonExePath+"\" " + cmdtext);
+                throw new Exception("Python脚本错误" + PythonExePath+"\" " + cmdtext);
             }
             try
             {
@@ -248,8 +248,8 @@ namespace PythonPlugin
         {
             // The first of these characters that appears in no item becomes the separator, so no
             // item is split apart; if every one of them appears somewhere, the conversion throws.
-            char[] dict = { '|', ',', ':', ';', '~', '@', '#', '$', '%', '^', '&', '*', '/', '<', '>', '.', '-', '+', ')', '(', '=' };
-            foreach (char c in dict)
+            char[] sep = { '|', ',', ':', ';', '~', '@', '#', '$', '%', '^', '&', '*', '/', '<', '>', '.', '-', '+', ')', '(', '=' };
+            foreach (char c in sep)
             {
                 bool haschar = false;
                 foreach (string v in lst)
@@ -278,17 +278,14 @@ namespace PythonPlugin
         {
             // Runs from the static constructor and again on every check, so PythonExePath follows
             // the current Path. Entries are kept only if they contain "python", ignoring case.
-            string sPhSys = Environment.GetEnvironmentVariable("Path");
-            string[] pts = sPhSys.Split(';');
-            IList<string> pyList = pts.ToList();
-            IList<string> pyPaths = pyList.Where(u => u.ToLower().Contains("python")).ToList();
+            IList<string> pyPaths = Environment.GetEnvironmentVariable("Path").Split(';').Where(u => u.ToLower().Contains("python")).ToList();
             foreach (string item in pyPaths)
             {
                 // A backslash is added to entries that lack one before "python.exe". When several
                 // match, the last one wins.
                 if (File.Exists(item.TrimEnd('\\') + "\\python.exe"))
                 {
-                    Python.PythonExePath = item.TrimEnd('\\') + "\\python.exe";
+                    PythonExePath = item.TrimEnd('\\') + "\\python.exe";
                 }
             }
 

@@ -97,7 +97,7 @@ namespace PythonPlugin
             // Only Path entries containing "python" in any case are tried, in Path order;
             // "C:\Python39\" becomes "C:\Python39\python.exe". Returns an empty string when none
             // exists.
-            List<string> paths = Environment.GetEnvironmentVariable("Path").Split(';').ToList<string>().Where(u => u.ToLower().Contains("python")).ToList<string>();
+            List<string> paths = Environment.GetEnvironmentVariable("Path").Split(';').Where(u => u.ToLower().Contains("python")).ToList();
             foreach (string path in paths)
             {
                 string exePath = path.TrimEnd('\\') + "\\python.exe";
