@@ -86,7 +86,7 @@ namespace PHPPlugin
                         break;
                 }
             }
-            string encode = Encoding.UTF8.GetString(Lv.PHP.PHPSerializer.Serialize(proper, Encoding.UTF8));
+            string encode = Encoding.UTF8.GetString(PHPSerializer.Serialize(proper, Encoding.UTF8));
             proper.Clear();
             string workdir = AppDomain.CurrentDomain.BaseDirectory + "RunTime\\PHP\\";
             //封包
@@ -126,7 +126,7 @@ namespace PHPPlugin
             {
                 // Anything the script prints besides the serialized result makes this fail, and
                 // the catch below reports that output as a script error.
-                object obj = Lv.PHP.PHPSerializer.UnSerialize(Encoding.UTF8.GetBytes(encode), Encoding.UTF8);
+                object obj = PHPSerializer.UnSerialize(Encoding.UTF8.GetBytes(encode), Encoding.UTF8);
                 Hashtable hash = new Hashtable();
                 try
                 {
