@@ -283,9 +283,10 @@ namespace PythonPlugin
             {
                 // A backslash is added to entries that lack one before "python.exe". When several
                 // match, the last one wins.
-                if (File.Exists(item.TrimEnd('\\') + "\\python.exe"))
+                string exePath = item.TrimEnd('\\') + "\\python.exe";
+                if (File.Exists(exePath))
                 {
-                    PythonExePath = item.TrimEnd('\\') + "\\python.exe";
+                    PythonExePath = exePath;
                 }
             }
 
